@@ -1,0 +1,125 @@
+using Newtonsoft.Json;
+using NLog;
+using Brabenia.TimeCard.Core;
+using Brabenia.TimeCard.DbMgr.Direct;
+using Brabenia.TimeCard.InstallerLib;
+using Brabenia.TimeCard.TcCore.utils;
+using System;
+using System.Collections.Generic;
+
+namespace Brabenia.TimeCard.InstallerLib
+{
+    public class CustomSQLServerData
+    {
+        public string HostName { get; set; }
+        public string InstanceName { get; set; }
+        public string UserName { get; set; }
+        public string Password { get; set; }
+    }
+    public class SQLServerHelper
+    {
+        public static bool TrySetCustomSQLServer(CustomSQLServerData serverData)
+        {
+            try
+            {
+                var HostName = serverData.HostName;
+                var InstanceName = serverData.InstanceName;
+                var UserName = serverData.UserName;
+                var Password = serverData.Password;
+                var tcManager = new TcDbRequestManager(HostName, InstanceName, DefaultValues.SQLDatabase, UserName, Password);
+                try
+                {
+                    tcManager.CheckConnection(true);    //das löst bereits exceptions aus
+                    if (!tcManager.CheckServerRoleIsSysAdmin(UserName))
+                    {
+                        InstallerNew.Instance.Log("Dem Benutzer ist die Serverrolle \"SysAdmin\" nicht zugewiesen. Weisen Sie dem Benutzer die Serverrolle \"SysAdmin\" zu und testen Sie die Verbindung erneut.", true);
+                        return false;
+                    }
+                    if (!tcManager.CheckServerVersionGreaterThan13())
+                    {
+                        InstallerNew.Instance.Log("Die Version des angebenen SQL-Server ist zu niedrig. Diese Version wird nicht unterstützt. Geben Sie einen SQL-Server mit der Version 2017(14.0.1000.169) oder höher an.", true);
+                        return false;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    string logString = JsonConvert.SerializeObject(ex);
+                    InstallerNew.Instance.Log(logString, true);
+                    return false;
+                }
+                InstallerNew.Config.Add(Settings.SQLHost, HostName);
+                InstallerNew.Config.Add(Settings.SQLServer, InstanceName);
+                InstallerNew.Config.Add(Settings.SQLDbUser, UserName);
+                InstallerNew.Config.Add(SecretSettings.AppId, Password);
+
+                return true;
+            }
+            catch (Exception ex)
+            {
+                string logString = JsonConvert.SerializeObject(ex);
+                InstallerNew.Instance.Log(logString, true);
+                return false;
+            }
+        }
+        public static void ChangeSaUserToCustomUser(bool? ChangePW = false)
+        {
+            try
+            {
+                var prop = new ApplicationProperties();
+                String sqlSaPassword = prop.Get(SecretSettings.SQLDbUserRWPwd, null);
+                if (sqlSaPassword == null || ChangePW.GetValueOrDefault())
+                {
+                    sqlSaPassword = RandomDomainsavePasswordGenerator.GetSavePassword(32);
+                }
+                var sqlHost = prop.Get(Settings.SQLHost);
+                var sqlInstance = prop.Get(Settings.SQLServer);
+                var sqlUser = prop.Get(Settings.SQLDbUser);
+                var sqlPassword = prop.Get(SecretSettings.AppId, null);
+
+                using (var dbManager = new TcDbRequestManager(sqlHost, sqlInstance, DefaultValues.SQLDatabase, sqlUser, sqlPassword))
+                {
+                    try
+                    {
+                        dbManager.CheckConnection(false);
+                        dbManager.CreateUserRW(prop.Get(Settings.SQLDbUserRW), sqlSaPassword);
+                    }
+                    catch (Exception ex)
+                    {
+                        string logString = JsonConvert.SerializeObject(ex);
+                        InstallerNew.Instance.Log(logString, true);
+                        return;
+                    }
+                }
+                using (var dbManager = new eAU_DbMgr.Direct.EAUDbRequestManager(sqlHost, sqlInstance, DefaultValues.EAUDatabase, sqlUser, sqlPassword))
+                {
+                    try
+                    {
+                        dbManager.CheckConnection(false);
+                        dbManager.CreateUserRW(prop.Get(Settings.SQLDbUserRW), sqlSaPassword);
+                    }
+                    catch (Exception ex)
+                    {
+                        string logString = JsonConvert.SerializeObject(ex);
+                        InstallerNew.Instance.Log(logString, true);
+                        return;
+                    }
+                }
+                using (var dbManagerRWTime = new TcDbRequestManager(sqlHost, sqlInstance, DefaultValues.SQLDatabase, prop.Get(Settings.SQLDbUserRW), sqlSaPassword))
+                {
+                    dbManagerRWTime.CheckConnection(false);
+                }
+                using (var dbManagerRWAU = new eAU_DbMgr.Direct.EAUDbRequestManager(sqlHost, sqlInstance, DefaultValues.EAUDatabase, prop.Get(Settings.SQLDbUserRW), sqlSaPassword))
+                {
+                    dbManagerRWAU.CheckConnection(false);
+                }
+                prop.Add(SecretSettings.SQLDbUserRWPwd, sqlSaPassword);
+            }
+            catch (Exception ex)
+            {
+                string logString = JsonConvert.SerializeObject(ex);
+                InstallerNew.Instance.Log(logString, true);
+            }
+        }
+
+    }
+}
