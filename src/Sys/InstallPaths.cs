@@ -312,7 +312,7 @@ namespace Brabenia.TimeCard.InstallerLib.Sys
                 }
             });
         }
-        public static void DeleteFolderContent(string path, bool subfolders, bool folder = false)
+        public static void DeleteFolderContent(string path, bool debug, bool unpackToFolder = false)
         {
             try
             {
@@ -323,7 +323,7 @@ namespace Brabenia.TimeCard.InstallerLib.Sys
                     file.Delete();
                 }
 
-                if (subfolders)
+                if (debug)
                 {
                     foreach (DirectoryInfo subDirectory in di.GetDirectories())
                     {
@@ -331,7 +331,7 @@ namespace Brabenia.TimeCard.InstallerLib.Sys
                     }
                 }
 
-                if (folder)
+                if (unpackToFolder)
                     di.Delete();
             }
             catch
