@@ -1,11 +1,16 @@
 using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using Brabenia.TimeCard.Core;
 using Brabenia.TimeCard.InstallerLib;
+using Brabenia.TimeCard.DbMgr.utils;
+using Brabenia.TimeCard.InstallerLib.Installation.SQL_Server;
 using Brabenia.TimeCard.InstallerLib.Sys;
+using InstallerLib.Utils.FlagRequester;
 using Microsoft.Win32;
 using Xunit;
 
@@ -64,6 +69,45 @@ namespace InstallerLib.Tests
             config.Add(Settings.SQLDbUser, "sa");
             config.Add(SecretSettings.AppId, SaPassword);
             return installPath;
+        }
+
+        /// <summary>
+        /// Fresh TIMECARD and eAU_TIMECARD databases from the installer content, deployed as the
+        /// installer does.
+        /// </summary>
+        public static void DeployDatabases(string installPath)
+        {
+            Directory.CreateDirectory(Path.Combine(installPath, "Database"));
+            foreach (var file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Content", "Database")))
+                File.Copy(file, Path.Combine(installPath, "Database", Path.GetFileName(file)), true);
+            SQLServerInstaller.DeleteDatabase();
+            SQLServerInstaller.DeleteEAUDatabase();
+            DatabaseUtils.DeployTcDatabase(InstallerNew.PlainConnection, Path.Combine(installPath, "Database", "TIMECARD_Create.sql"));
+            eAU_DbMgr.DatabaseUtils.DeployEAUDatabase(InstallerNew.PlainConnection);
+        }
+
+        public static object Scalar(string connection, string sql)
+        {
+            using (var sqlConnection = new SqlConnection(connection))
+            using (var command = new SqlCommand(sql, sqlConnection))
+            {
+                sqlConnection.Open();
+                return command.ExecuteScalar();
+            }
+        }
+
+        /// <summary>
+        /// A UI that records each request and answers it with the given answer.
+        /// </summary>
+        public static List<MessageRequest> AnswerRequests(InstallerNew installer, bool? answer)
+        {
+            var requests = new List<MessageRequest>();
+            installer.MessageBoxHandler.OnMessageRequested += (sender, request) =>
+            {
+                requests.Add(request);
+                request.Answer(answer);
+            };
+            return requests;
         }
 
         public void Dispose()
