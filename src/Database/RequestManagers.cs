@@ -11,6 +11,7 @@ namespace Brabenia.TimeCard.DbMgr.Direct
     public class TcDbRequestManager : IDisposable
     {
         private readonly SqlConnection _connection;
+        private readonly string _connectionString;
         private readonly string _database;
 
         public TcDbRequestManager(string host, string instance, string database, string user, string password)
@@ -21,6 +22,7 @@ namespace Brabenia.TimeCard.DbMgr.Direct
 
         public TcDbRequestManager(string connectionString)
         {
+            _connectionString = connectionString;
             _connection = new SqlConnection(connectionString);
             _database = _connection.Database;
         }
@@ -64,7 +66,7 @@ namespace Brabenia.TimeCard.DbMgr.Direct
             else
                 Procedure(_connection, "sp_addlogin", ("@loginame", user), ("@passwd", password), ("@defdb", _database));
 
-            using (var database = new SqlConnection(_connection.ConnectionString))
+            using (var database = new SqlConnection(_connectionString))
             {
                 database.Open();
                 database.ChangeDatabase(_database);
