@@ -28,12 +28,14 @@ namespace InstallerLib.Tests
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "installerlib-tests-" + Process.GetCurrentProcess().Id);
         private readonly Process _sqlServer;
 
+        public static string Tools { get; private set; }
+
         public StandIns()
         {
             var repository = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-            var tools = Path.Combine(repository, "stubs", "WindowsTools", "bin", "Debug", "net48");
+            Tools = Path.Combine(repository, "stubs", "WindowsTools", "bin", "Debug", "net48");
             Directory.CreateDirectory(Root);
-            Environment.SetEnvironmentVariable("PATH", tools + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("PATH", Tools + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("SC_SERVICES_FILE", Path.Combine(Root, "sc-services.txt"));
             Environment.SetEnvironmentVariable("IIS_APPLICATIONHOST_CONFIG", Path.Combine(Root, "applicationHost.config"));
             int port = new Random().Next(20000, 30000);

@@ -40,11 +40,14 @@ namespace Pluralsight.Crypto
                 Hash = "SHA256"
             };
             var certificate = new X509Certificate2(builder.Sign(_key));
-            var pkcs12 = new Mono.Security.X509.PKCS12 { Password = null };
+            // The PKCS#12 container only carries the key into X509Certificate2; its password is
+            // made for this one transfer.
+            var transfer = Guid.NewGuid().ToString();
+            var pkcs12 = new Mono.Security.X509.PKCS12 { Password = transfer };
             pkcs12.AddCertificate(new Mono.Security.X509.X509Certificate(certificate.RawData));
             pkcs12.AddPkcs8ShroudedKeyBag(_key);
             var flags = properties.IsPrivateKeyExportable ? X509KeyStorageFlags.Exportable : X509KeyStorageFlags.DefaultKeySet;
-            return new X509Certificate2(pkcs12.GetBytes(), (string)null, flags);
+            return new X509Certificate2(pkcs12.GetBytes(), transfer, flags);
         }
 
         public void Dispose()
