@@ -16,7 +16,6 @@ import datetime
 import json
 import os
 import re
-import shutil
 import socket
 import socketserver
 import sqlite3
@@ -38,7 +37,6 @@ class SqlError(Exception):
 
 class Int4(int): pass
 class Int8(int): pass
-class Bit(int): pass
 
 
 def parse_datetime(text):
@@ -51,12 +49,9 @@ def parse_datetime(text):
     raise SqlError(241, 'Conversion failed when converting date and/or time from character string.')
 
 
-for name in ('INT', 'INTEGER', 'SMALLINT', 'TINYINT'):
+for name in ('INT', 'INTEGER'):
     sqlite3.register_converter(name, lambda b: Int4(int(b)))
-sqlite3.register_converter('BIGINT', lambda b: Int8(int(b)))
-sqlite3.register_converter('BIT', lambda b: Bit(int(b)))
-for name in ('DATETIME', 'DATETIME2', 'DATE', 'SMALLDATETIME'):
-    sqlite3.register_converter(name, parse_datetime)
+sqlite3.register_converter('DATETIME', parse_datetime)
 
 
 # ---------------------------------------------------------------- T-SQL tokens and statements
@@ -163,8 +158,7 @@ def depth_at(toks, start, end):
 SYSTEM_TABLES = {('SYS', 'DATABASES'): 'temp_databases', ('MASTER', 'SYSDATABASES'): 'temp_databases',
                  ('SYS', 'SERVER_PRINCIPALS'): 'temp_logins', ('SYS', 'SQL_LOGINS'): 'temp_logins',
                  ('SYS', 'DATABASE_PRINCIPALS'): '__users'}
-FUNCTIONS = {'SCOPE_IDENTITY': 'last_insert_rowid', 'ISNULL': 'ifnull', 'LEN': 'length', 'GETDATE': 'localnow',
-             'SYSDATETIME': 'localnow'}
+FUNCTIONS = {'SCOPE_IDENTITY': 'last_insert_rowid'}
 
 
 def to_sqlite(toks):
@@ -280,8 +274,6 @@ class Session:
         self.con.execute('PRAGMA foreign_keys = ON')
         self.con.create_function('serverproperty', 1, self.serverproperty)
         self.con.create_function('is_srvrolemember', 2, self.is_srvrolemember)
-        self.con.create_function('localnow', 0, lambda: datetime.datetime.now().strftime('%Y-%m-%d %H:%M:%S.%f')[:-3])
-        self.con.create_function('db_name', 0, lambda: self.database)
 
     def reset(self):
         if self.con.in_transaction:
@@ -290,8 +282,7 @@ class Session:
 
     @staticmethod
     def serverproperty(name):
-        return {'ENGINEEDITION': 4, 'PRODUCTVERSION': '%d.%d.%d.0' % VERSION, 'EDITION': 'Express Edition (64-bit)',
-                'PRODUCTLEVEL': 'RTM'}.get(str(name).upper())
+        return {'ENGINEEDITION': 4}.get(str(name).upper())
 
     def is_srvrolemember(self, role, login):
         entry = self.server.logins.get(login)
@@ -453,13 +444,9 @@ def column_type(values):
     value = next((v for v in values if v is not None), '')
     if isinstance(value, datetime.datetime):
         return 'datetime', b'\x6f\x08'
-    if isinstance(value, Bit):
-        return 'bit', b'\x68\x01'
     if isinstance(value, int):
         big = isinstance(value, Int8) or any(isinstance(v, int) and not -2**31 <= v < 2**31 for v in values)
         return ('bigint', b'\x26\x08') if big else ('int', b'\x26\x04')
-    if isinstance(value, float):
-        return 'float', b'\x6d\x08'
     if isinstance(value, bytes):
         return 'binary', b'\xa5\xff\xff'
     return 'text', b'\xe7\xff\xff' + COLLATION
@@ -472,12 +459,8 @@ def encode_value(kind, value):
         delta = value - datetime.datetime(1900, 1, 1)
         ticks = round((delta.seconds + delta.microseconds / 1e6) * 300)
         return b'\x08' + struct.pack('<iI', delta.days, ticks)
-    if kind == 'bit':
-        return b'\x01' + bytes([1 if value else 0])
     if kind in ('int', 'bigint'):
         return (b'\x04' + struct.pack('<i', value)) if kind == 'int' else (b'\x08' + struct.pack('<q', value))
-    if kind == 'float':
-        return b'\x08' + struct.pack('<d', value)
     data = value if kind == 'binary' else str(value).encode('utf-16-le')
     return struct.pack('<Q', len(data)) + ((struct.pack('<I', len(data)) + data) if data else b'') + b'\x00\x00\x00\x00'
 
@@ -522,7 +505,7 @@ class Reader:
         name = self.text(self.unpack('<B'))
         self.take(1)
         kind = self.unpack('<B')
-        if kind in (0x26, 0x68, 0x6d, 0x6f, 0x24):
+        if kind in (0x26, 0x6f):
             self.take(1)
             size = self.unpack('<B')
             raw = self.take(size)
@@ -530,12 +513,6 @@ class Reader:
                 return name, None
             if kind == 0x26:
                 return name, int.from_bytes(raw, 'little', signed=True)
-            if kind == 0x68:
-                return name, raw[0]
-            if kind == 0x6d:
-                return name, struct.unpack('<d' if size == 8 else '<f', raw)[0]
-            if kind == 0x24:
-                return name, raw.hex()
             days, ticks = struct.unpack('<iI', raw)
             return name, (datetime.datetime(1900, 1, 1) + datetime.timedelta(days=days, seconds=ticks / 300)).strftime('%Y-%m-%d %H:%M:%S.%f')[:-3]
         if kind == 0x2a:
