@@ -26,7 +26,7 @@ namespace Pluralsight.Crypto
 
         public X509Certificate2 CreateSelfSignedCertificate(SelfSignedCertProperties properties)
         {
-            _key = new RSACryptoServiceProvider(properties.KeyBitLength, new CspParameters { KeyContainerName = Guid.NewGuid().ToString() });
+            _key = new RSACryptoServiceProvider(properties.KeyBitLength);
             var serial = Guid.NewGuid().ToByteArray();
             serial[0] &= 0x7f;
             var builder = new Mono.Security.X509.X509CertificateBuilder(3)
