@@ -89,7 +89,7 @@ namespace InstallerLib.Tests
             Assert.Equal("", IISInstaller.Start(StandIns.Root).Result);
 
             NLog.LogManager.Flush();
-            var log = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "Installer.*.txt").Select(f => File.ReadAllText(f)).Last();
+            var log = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "Installer.*.txt").OrderBy(f => f).Select(f => File.ReadAllText(f)).Last();
             Assert.Contains("Enabling feature(s) IIS-WebSockets", log);
             Assert.Contains("Enabling feature(s) IIS-FTPExtensibility", log);
         }

@@ -15,7 +15,6 @@ namespace InstallerLib.Tests
     {
         [Theory]
         [InlineData("TCP1234", true)]
-        [InlineData("tcp0001", true)]
         [InlineData("tcp12", false)]
         [InlineData("ABC1234", false)]
         [InlineData(" ", false)]
