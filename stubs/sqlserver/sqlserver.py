@@ -95,11 +95,9 @@ def parse_statement(toks, i):
         j = i + 1
         if toks[j].up == 'NOT':
             j += 1
-        if toks[j].up == 'EXISTS':
-            j = skip_parens(toks, j + 1)
-        else:
-            while j < len(toks) and not (toks[j].up in TERMINATORS and depth_at(toks, i + 1, j) == 0):
-                j += 1
+        if toks[j].up != 'EXISTS':
+            raise SqlError(156, "Incorrect syntax near the keyword 'IF': only IF [NOT] EXISTS (...) is supported.", 15)
+        j = skip_parens(toks, j + 1)
         cond = toks[i + 1:j]
         then, j = parse_statement(toks, j)
         other = None
@@ -151,12 +149,8 @@ def skip_parens(toks, j):
             return j
 
 
-def depth_at(toks, start, end):
-    return sum({'(': 1, ')': -1}.get(t.text, 0) for t in toks[start:end])
-
-
 SYSTEM_TABLES = {('SYS', 'DATABASES'): 'temp_databases', ('MASTER', 'SYSDATABASES'): 'temp_databases',
-                 ('SYS', 'SERVER_PRINCIPALS'): 'temp_logins', ('SYS', 'SQL_LOGINS'): 'temp_logins',
+                 ('SYS', 'SERVER_PRINCIPALS'): 'temp_logins',
                  ('SYS', 'DATABASE_PRINCIPALS'): '__users'}
 FUNCTIONS = {'SCOPE_IDENTITY': 'last_insert_rowid'}
 
