@@ -76,8 +76,16 @@ namespace Brabenia.TimeCard.DatabaseUpdate
             if (context == null)
                 DatabaseUtils.ExecuteScript(Connection, File.ReadAllText(file));
             else
-                foreach (var batch in DatabaseUtils.SplitBatches(File.ReadAllText(file)))
-                    context.Database.ExecuteSqlCommand(batch);
+                ExecuteScript(context.Database, File.ReadAllText(file));
+        }
+
+        /// <summary>
+        /// Runs the script's batches on the context's connection.
+        /// </summary>
+        protected static void ExecuteScript(System.Data.Entity.Database database, string script)
+        {
+            foreach (var batch in DatabaseUtils.SplitBatches(script))
+                database.ExecuteSqlCommand(batch);
         }
     }
 
@@ -110,8 +118,7 @@ namespace eAU_DatabaseUpdate
         public void StartUpdate(string from, string to, ContextEAU context)
         {
             foreach (var script in Scripts(from, to))
-                foreach (var batch in DatabaseUtils.SplitBatches(script))
-                    context.Database.ExecuteSqlCommand(batch);
+                ExecuteScript(context.Database, script);
         }
     }
 }

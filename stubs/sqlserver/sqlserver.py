@@ -517,18 +517,16 @@ class Reader:
             time, date = int.from_bytes(raw[:-3], 'little'), int.from_bytes(raw[-3:], 'little')
             value = datetime.datetime(1, 1, 1) + datetime.timedelta(days=date, microseconds=time * 10 ** (6 - scale) if scale <= 6 else time // 10 ** (scale - 6))
             return name, value.strftime('%Y-%m-%d %H:%M:%S.%f')[:-3]
-        if kind in (0xe7, 0xa7, 0xef, 0xaf, 0xa5, 0xad):
+        if kind in (0xe7, 0xa5):
             size = self.unpack('<H')
-            if kind in (0xe7, 0xa7, 0xef, 0xaf):
+            if kind == 0xe7:
                 self.take(5)
             if size == 0xFFFF:
                 raw = self.plp()
             else:
                 length = self.unpack('<H')
                 raw = None if length == 0xFFFF else self.take(length)
-            if raw is None or kind in (0xa5, 0xad):
-                return name, raw
-            return name, raw.decode('utf-16-le' if kind in (0xe7, 0xef) else 'latin-1')
+            return name, raw.decode('utf-16-le') if raw is not None and kind == 0xe7 else raw
         raise SqlError(8016, f'The incoming tabular data stream (TDS) remote procedure call (RPC) protocol stream is incorrect. Parameter "{name}": type 0x{kind:02x} is not supported.')
 
 
