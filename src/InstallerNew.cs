@@ -138,11 +138,11 @@ namespace Brabenia.TimeCard.InstallerLib
         /// <summary>
         /// Matches the name case-insensitively against Debug, Info, Warn, Fatal and Trace. Any
         /// other name, including Error, leaves _logLevel unchanged, so LazyInitLogManager falls
-        /// back to Info when _logLevel is still null. A null argument throws at ToLower.
+        /// back to Info when _logLevel is still null. A null argument is treated like an unknown name.
         /// </summary>
         public void SetLogLevel(string logLevelName)
         {
-            logLevelName = logLevelName.ToLower();
+            logLevelName = logLevelName?.ToLower();
 
             if (logLevelName == LogLevel.Debug.ToString().ToLower())
                 _logLevel = LogLevel.Debug;
@@ -429,8 +429,6 @@ namespace Brabenia.TimeCard.InstallerLib
         {
             LazyInitLogManager();
 
-            // The watcher is started here but not disposed at the end of this method, unlike in
-            // Install.
             try
             {
                 string installPath = Config.Get(Settings.InstallPath);
@@ -448,6 +446,8 @@ namespace Brabenia.TimeCard.InstallerLib
                 exitResult?.SetExitCodeIfSuccess(EInstallerErrorCode.InternalError);
                 Log("\nAbbruch: " + JsonConvert.SerializeObject(e) + "\n\n\n\n\n\n Installation kann geschlossen werden.");
             }
+
+            DisableFileWatcher();
         }
 
         /// <summary>
@@ -480,10 +480,10 @@ namespace Brabenia.TimeCard.InstallerLib
 
             // Fatal is used for every message so that all progress lines pass any configured
             // minimum level.
-            NLog.Fatal(message);
+            NLog?.Fatal(message);
         }
 
-        private static bool IsDriveCompressed(string driveName) => SmarterDriveInfo.GetDrives().Any(d => d.DriveCompressed);
+        private static bool IsDriveCompressed(string driveName) => SmarterDriveInfo.GetDrives().Any(d => d.Name.Equals(driveName, StringComparison.OrdinalIgnoreCase) && d.DriveCompressed);
 
         /// <summary>
         /// Returns the root of the path, for example "D:\" for "D:\App\Server". A relative path has
@@ -501,15 +501,15 @@ namespace Brabenia.TimeCard.InstallerLib
 
         /// <summary>
         /// Looks up the drive holding installPath and compares its free space for the current user
-        /// with MIN_SPACE_REQUIRED. If no drive name matches, drive is null and the property access
-        /// throws.
+        /// with MIN_SPACE_REQUIRED. Drive names match in any letter case; if none matches, drive is
+        /// null and the property access throws.
         /// </summary>
         private static bool IsEnoughSpaceOnDrive(string installPath)
         {
             string drive_name = GetDriveNameFromPath(installPath);
 
             var drives = DriveInfo.GetDrives();
-            DriveInfo drive = drives.FirstOrDefault(drive => drive.Name == drive_name);
+            DriveInfo drive = drives.FirstOrDefault(drive => drive.Name.Equals(drive_name, StringComparison.OrdinalIgnoreCase));
 
             // For example, 10 GB free gives 10737418240 bytes, below 12884901888, so this returns
             // false and InstallProcess aborts with NotEnoughDiskSpace.
@@ -595,7 +595,7 @@ namespace Brabenia.TimeCard.InstallerLib
             string drive_name = GetDriveNameFromPath(Directory.GetCurrentDirectory());
 
             var drives = DriveInfo.GetDrives();
-            DriveInfo drive = drives.FirstOrDefault(drive => drive.Name == drive_name);
+            DriveInfo drive = drives.FirstOrDefault(drive => drive.Name.Equals(drive_name, StringComparison.OrdinalIgnoreCase));
 
             return drive.DriveType == DriveType.Network;
         }
@@ -1192,8 +1192,8 @@ namespace Brabenia.TimeCard.InstallerLib
                         //Update eAU Datenbank 
                         Log("eAU-Update wird durchgeführt \n");
                         // A failed eAU update resets the progress to 0 and rethrows. The outer
-                        // catch only logs it to NLog, so the update carries on with the main
-                        // database.
+                        // catch logs it and counts it as an error, and the update carries on with
+                        // the main database.
                         if (!await SQLServerInstaller.CreateAndUpdateeAUDatabaseAsync(EAUconnection))
                         {
                             throw new Exception("See Logs for Error");
@@ -1225,6 +1225,7 @@ namespace Brabenia.TimeCard.InstallerLib
                 {
                     string msg = $"Error updating eAU Database: \n{JsonConvert.SerializeObject(exc)}";
                     NLog.Fatal(msg);
+                    ErrorCounter++;
                 }
                 SetProgress(15);
 

@@ -26,7 +26,7 @@ namespace Brabenia.TimeCard.InstallerLib
                 var InstanceName = serverData.InstanceName;
                 var UserName = serverData.UserName;
                 var Password = serverData.Password;
-                var tcManager = new TcDbRequestManager(HostName, InstanceName, DefaultValues.SQLDatabase, UserName, Password);
+                using var tcManager = new TcDbRequestManager(HostName, InstanceName, DefaultValues.SQLDatabase, UserName, Password);
                 try
                 {
                     tcManager.CheckConnection(true);    //das löst bereits exceptions aus
@@ -82,6 +82,8 @@ namespace Brabenia.TimeCard.InstallerLib
                     {
                         dbManager.CheckConnection(false);
                         dbManager.CreateUserRW(prop.Get(Settings.SQLDbUserRW), sqlSaPassword);
+                        // The login's password is changed now, so it is kept even if a later step fails.
+                        prop.Add(SecretSettings.SQLDbUserRWPwd, sqlSaPassword);
                     }
                     catch (Exception ex)
                     {

@@ -49,6 +49,9 @@ namespace InstallerLib.Tests
 
             Assert.Equal("10.00.05.00", StandIns.Scalar(InstallerNew.Connection, "SELECT [StringValue] FROM [dbo].[tblSETTINGS] WHERE [Key] = N'update'"));
             Assert.Equal("10.01.00.00", SQLServerInstaller.GetDatabaseVersion());
+
+            Assert.True(SQLServerInstaller.UpdateTcDatabaseVersion("10.02.00.00"));
+            Assert.Equal("10.02.00.00", SQLServerInstaller.GetDatabaseVersion());
         }
 
         [Fact]
@@ -66,6 +69,9 @@ namespace InstallerLib.Tests
             Assert.Equal(eAU_Manager.core.Versioning.Version, SQLServerInstaller.GeteAUDatabaseVersion());
             Assert.Equal(eAU_Manager.core.Versioning.Version, InstallerNew.Config.Get(Settings.Version_eAU));
             Assert.Equal("kept", StandIns.Scalar(InstallerNew.EAUconnection, "SELECT [StringValue] FROM [dbo].[tblCONFIGURATION] WHERE [Key] = N'marker'"));
+
+            Assert.True(SQLServerInstaller.UpdateEAUDatabaseVersion("22.09.00.00"));
+            Assert.Equal("22.09.00.00", SQLServerInstaller.GeteAUDatabaseVersion());
         }
 
         [Fact]
@@ -103,6 +109,13 @@ namespace InstallerLib.Tests
                 Assert.True(manager.CheckConnection(false));
                 Assert.False(manager.CheckServerRoleIsSysAdmin(InstallerNew.Config.Get(Settings.SQLDbUserRW)));
             }
+
+            // The login's new password is kept when its user cannot be set up in the eAU database.
+            SQLServerInstaller.DeleteEAUDatabase();
+            SQLServerHelper.ChangeSaUserToCustomUser(true);
+            System.Data.SqlClient.SqlConnection.ClearAllPools();
+            using (var manager = new TcDbRequestManager("localhost", "SQLTIMECARD", "TIMECARD", InstallerNew.Config.Get(Settings.SQLDbUserRW), InstallerNew.Config.Get(SecretSettings.SQLDbUserRWPwd)))
+                Assert.True(manager.CheckConnection(false));
         }
 
         [Fact]

@@ -91,6 +91,7 @@ namespace InstallerLib.Tests
             var installer = new InstallerNew();
             Assert.False(installer.NLog.IsDebugEnabled);
             Assert.True(installer.NLog.IsInfoEnabled);
+            installer.SetLogLevel(null);
         }
 
         [Fact]

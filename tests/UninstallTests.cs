@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Brabenia.TimeCard.Core;
 using Brabenia.TimeCard.InstallerLib;
 using Brabenia.TimeCard.InstallerLib.Installation.IIS;
@@ -71,11 +73,16 @@ namespace InstallerLib.Tests
             StandIns.DeployDatabases(installPath);
             var installer = new InstallerNew();
             var requests = StandIns.AnswerRequests(installer, false);
+            var changed = new List<string>();
+            installer.OnFileChanged += (sender, e) => changed.Add(e.Name);
 
             installer.Uninstall(new UninstallOptions { IsTypicalInstall = true, RemoveDB = true }).Wait();
+            File.WriteAllText(Path.Combine(StandIns.Root, "after-uninstall.txt"), "");
+            Thread.Sleep(1000);
 
             Assert.Empty(requests);
             Assert.False(SQLServerInstaller.CheckIfDatabaseIsRegistred("TIMECARD"));
+            Assert.DoesNotContain("after-uninstall.txt", changed);
         }
     }
 }

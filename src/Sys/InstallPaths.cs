@@ -119,7 +119,7 @@ namespace Brabenia.TimeCard.InstallerLib.Sys
             GrantAccess(workingDirectory);
             var program = new ApplicationProperties().Get(Settings.InstallPath);
             GrantAccess(program + @"\WebTerminal");
-            GrantAccess(@"C:\ProgramData\ExampleVendor\timeCard 10");
+            GrantAccess(@"C:\ProgramData\ExampleVendor\timeCard 10", FileSystemRights.Modify);
         }
 
         // if there is need to create aditional folders wich werent there in other
@@ -131,7 +131,7 @@ namespace Brabenia.TimeCard.InstallerLib.Sys
             if (!targetExists)
                 Directory.CreateDirectory(workingDirectory + @"\WebTerminal\App_Data\UploadTemp");
 
-            GrantAccess(workingDirectory + @"\WebTerminal\App_Data\UploadTemp");
+            GrantAccess(workingDirectory + @"\WebTerminal\App_Data\UploadTemp", FileSystemRights.Modify);
 
             targetExists = Directory.Exists(@"C:\ProgramData\ExampleVendor\timeCard 10\Data\SD-CardImport");
 
@@ -168,15 +168,19 @@ namespace Brabenia.TimeCard.InstallerLib.Sys
                 {
                     Directory.CreateDirectory(backupTempPath);
                 }
-                return GrantAccess(backupTempPath);
+                return GrantAccess(backupTempPath, FileSystemRights.Modify);
             }
         }
 
-        private static bool GrantAccess(string fullPath)
+        /// <summary>
+        /// Grants the local users the given rights on the folder and what it holds: reading and
+        /// running for program folders, changing files only where data is written.
+        /// </summary>
+        private static bool GrantAccess(string fullPath, FileSystemRights rights = FileSystemRights.ReadAndExecute)
         {
             DirectoryInfo dInfo = new DirectoryInfo(fullPath);
             DirectorySecurity dSecurity = dInfo.GetAccessControl();
-            dSecurity.AddAccessRule(new FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null), FileSystemRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
+            dSecurity.AddAccessRule(new FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinUsersSid, null), rights, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
             dInfo.SetAccessControl(dSecurity);
             return true;
         }
@@ -215,7 +219,7 @@ namespace Brabenia.TimeCard.InstallerLib.Sys
             InstallerNew.Instance.NLog.Debug("Working: " + workingDirectory);
             string InstallerPathSource = AppDomain.CurrentDomain.BaseDirectory;
             Log.Debug("local: " + InstallerPathSource);
-            foreach (string source in Directory.GetDirectories(InstallerPathSource, "*", System.IO.SearchOption.TopDirectoryOnly))
+            foreach (string source in Directory.GetDirectories(InstallerPathSource + "Content", "*", System.IO.SearchOption.TopDirectoryOnly))
             {
                 try
                 {

@@ -1,6 +1,7 @@
 /*
  * Stand-in for the SQL Server Express setup.exe. For /ACTION=Install it checks that the licence
- * terms are accepted and that /SAPWD meets SQL Server's password policy, then registers the
+ * terms are accepted, that /SAPWD meets SQL Server's password policy and that a given
+ * /AGTSVCACCOUNT names an account as DOMAIN\name, then registers the
  * instance as setup does: its name in the InstalledInstances and Instance Names\SQL registry
  * values and its MSSQL$<instance> service through sc.exe. The engine itself is the SQL Server
  * stand-in (stubs/sqlserver).
@@ -28,6 +29,8 @@ namespace WindowsTools
             var groups = new Func<char, bool>[] { char.IsUpper, char.IsLower, char.IsDigit, c => !char.IsLetterOrDigit(c) };
             if (password.Length < 8 || groups.Count(group => password.Any(group)) < 3)
                 return Fail("The specified sa password does not meet strong password requirements.");
+            if (Option("AGTSVCACCOUNT") is string agent && !agent.Contains("\\"))
+                return Fail($"The credentials you provided for the SQL Server Agent service ({agent}) are invalid.");
 
             Console.WriteLine($"Installing SQL Server instance {instance} (features: {Option("FEATURES")})");
             using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server"))

@@ -67,7 +67,7 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.IIS
             InstallPath = installPath;
             // Prefix shared by every per-feature dism call below; each entry of the feature list
             // is appended to it to form one complete argument string.
-            var cmd = "/Online /Enable-Feature ";
+            var cmd = "/NoRestart /Online /Enable-Feature ";
 
             // Each entry becomes its own dism run, so a feature the OS does not know fails on its
             // own and the rest still get enabled; "/all" also enables that feature's parent
@@ -263,7 +263,7 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.IIS
                 // Enumerates sites through the IIS ADSI provider, which relies on the metabase
                 // compatibility feature that Start enables; a failure here ends up in the catch
                 // and returns "Error".
-                DirectoryEntry w3svc = new DirectoryEntry(String.Format("IIS://{0}/w3svc", "localhost"));
+                using DirectoryEntry w3svc = new DirectoryEntry(String.Format("IIS://{0}/w3svc", "localhost"));
                 foreach (DirectoryEntry child in w3svc.Children)
                 {
                     if (child.Properties["ServerComment"] != null)
@@ -285,6 +285,7 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.IIS
                                 WebterminalEntraLogin = true;
                         }
                     }
+                    child.Dispose();
                 }
                 // Checked in a fixed order, so when several sites are missing only the first one
                 // in this sequence is reported.
@@ -858,10 +859,10 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.IIS
                     if (schemaclassName.EndsWith("Server") || schemaclassName.EndsWith("VirtualDir"))
                     {
                         DirectoryEntries newVDirs = newVDir.Children;
-                        // The child's class comes from the parent's class with "Service" replaced
-                        // by "VirtualDir"; for a parent of class IIsWebVirtualDir the name stays
-                        // IIsWebVirtualDir.
-                        DirectoryEntry newVDirNode = newVDirs.Add(vDirName, schemaclassName.Replace("Service", "VirtualDir"));
+                        // The child's class comes from the parent's class with "Server" replaced
+                        // by "VirtualDir", so IIsWebServer gives IIsWebVirtualDir; for a parent of
+                        // class IIsWebVirtualDir the name stays IIsWebVirtualDir.
+                        DirectoryEntry newVDirNode = newVDirs.Add(vDirName, schemaclassName.Replace("Server", "VirtualDir"));
 
                         newVDirNode.Properties["Path"][0] = physicalPath;
                         newVDirNode.Properties["AccessScript"][0] = true;
@@ -903,6 +904,7 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.IIS
                         // the application on this node.
                         newVDir.Invoke("AppCreate3", package);
                         newVDir.Properties["AppIsolated"][0] = "2";
+                        newVDir.CommitChanges();
                         Console.WriteLine(" Done.");
                     }
                     else
@@ -977,7 +979,7 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.IIS
                 // Template policy with a placeholder for the server address; all other sources are
                 // fixed and written unchanged.
                 var defaultSrc = "default-src 'self' #SERVER_URL#; script-src 'self' 'unsafe-inline' 'unsafe-eval' cdnjs.cloudflare.com 127.0.0.1:8800 push-server.example:8801; connect-src 'self' license01.vendor.example *.datev.de support.vendor.example; img-src 'self' *.openstreetmap.de data:; style-src 'self' 'unsafe-inline';base-uri 'self';form-action 'self'";
-                defaultSrc = defaultSrc.TrimEnd(new char[] { '/' }).Replace("#SERVER_URL#", url + ":*");
+                defaultSrc = defaultSrc.Replace("#SERVER_URL#", url.TrimEnd(new char[] { '/' }) + ":*");
 
                 string targetDirectory = Path.Combine(InstallerNew.Config.Get(Settings.InstallPath), "WebTerminal");
                 XmlDocument xDoc = new XmlDocument();

@@ -44,7 +44,7 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.SQL_Server
             // OpenSubKey returns null when SQL Server has never been installed. The GetValue call
             // below then throws, the exception is only logged, and the null key sends the method
             // straight into installation.
-            var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\");
+            using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\");
             try
             {
                 string[] instances = (string[])key.GetValue("InstalledInstances");
@@ -121,10 +121,10 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.SQL_Server
                 string setup_path = Path.Combine(InstallerNew.Config.Get(Settings.InstallPath) + @"\Database\", @"setup.exe");
                 // These switches ask for a quiet install of the database engine feature only, with
                 // SQL authentication mode, the local Administrators group as sysadmin, TCP enabled
-                // and the licence terms accepted. The instance name and password are wrapped in
-                // double quotes, so neither value may itself contain a double quote.
+                // and the licence terms accepted. The instance name, password and agent account are
+                // wrapped in double quotes, so neither value may itself contain a double quote.
                 string args = string.Format("/Q /ACTION=Install /SkipRules=VSShellInstalledRule RebootRequiredCheck /FEATURES=SQL /INSTANCENAME=\"{0}\" /SECURITYMODE=SQL /SAPWD=\"{1}\" /SQLSYSADMINACCOUNTS=BUILTIN\\Administrators " +
-                    "/ENABLERANU=1 /AGTSVCACCOUNT=NT AUTHORITY\\System /TCPENABLED=1 /ERRORREPORTING=0 /X86=0 /HIDECONSOLE " +
+                    "/ENABLERANU=1 /AGTSVCACCOUNT=\"NT AUTHORITY\\System\" /TCPENABLED=1 /ERRORREPORTING=0 /X86=0 /HIDECONSOLE " +
                     "/IACCEPTSQLSERVERLICENSETERMS /INDICATEPROGRESS", instancename, sapw);
                 bool ret = ProcessAndServices.PerformApplicationFromPath(out status, setup_path, args);
                 text += status;
@@ -412,7 +412,7 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.SQL_Server
                 // Opens the TIMECARD context on InstallerNew.Connection and returns true when
                 // tblPERSON has at least one row. A failing query, for example a missing table, is
                 // logged as a warning and reads as not populated; errors while creating the
-                // context are swallowed and also give false.
+                // context are logged too and also give false.
                 using (ContextTIMECARD context = new ContextTIMECARD(InstallerNew.Connection,true))
                  {
                      try
@@ -432,7 +432,7 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.SQL_Server
             }
             catch (Exception e)
             {
-
+                Log.Warn(JsonConvert.SerializeObject(e));
             }
             return false;
         }
@@ -452,10 +452,11 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.SQL_Server
                     {
                         // SingleOrDefault yields null when the setting row is absent and throws
                         // when the key occurs twice. In both cases the inner catch closes the
-                        // connection and rethrows, and the outer catch swallows the exception.
+                        // connection and rethrows, and the outer catch logs it and returns false.
                         var db_version = context.tblSETTINGS.Where(x => x.Key == "timecard.database.version").SingleOrDefault();
                         db_version.StringValue = version;
                         context.SaveChangesWithoutNotify();
+                        res = true;
                     }
                     catch (Exception e)
                     {
@@ -468,7 +469,7 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.SQL_Server
             }
             catch (Exception e)
             {
-
+                Log.Fatal("Versionsupdate fehlgeschlagen: \n" + JsonConvert.SerializeObject(e));
             }
             return false;
         }
@@ -484,8 +485,7 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.SQL_Server
             {
                 bool res = false;
                 // Same pattern on the eAU database, through InstallerNew.EAUconnection and
-                // tblCONFIGURATIONs. Unlike the TIMECARD variant, a failure here is logged as
-                // Fatal.
+                // tblCONFIGURATIONs.
                 using (ContextEAU context = new ContextEAU(InstallerNew.EAUconnection))
                 {
                     try
@@ -493,6 +493,7 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.SQL_Server
                         var db_version = context.tblCONFIGURATIONs.Where(x => x.Key == "eau.database.version").SingleOrDefault();
                         db_version.StringValue = version;
                         context.SaveChangesWithoutNotify();
+                        res = true;
                     }
                     catch (Exception e)
                     {
@@ -563,7 +564,7 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.SQL_Server
 
         static void StopExplorer()
         {
-            var processInfo = new ProcessStartInfo("cmd", $"taskkill /f /im explorer.exe");
+            var processInfo = new ProcessStartInfo("cmd", $"/c taskkill /f /im explorer.exe");
             processInfo.CreateNoWindow = true;
             processInfo.UseShellExecute = false;
             processInfo.Verb = "runas";
@@ -575,7 +576,7 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.SQL_Server
         }
         static void StartExplorer()
         {
-            var processInfo = new ProcessStartInfo("cmd", $"start explorer.exe");
+            var processInfo = new ProcessStartInfo("cmd", $"/c start explorer.exe");
             processInfo.CreateNoWindow = true;
             processInfo.UseShellExecute = false;
             processInfo.Verb = "runas";
@@ -634,7 +635,8 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.SQL_Server
                 {
                     if (version == "00.00.00.00")
                     {
-                        DeployTcDatabase();
+                        if (!DeployTcDatabase())
+                            return false;
                         Thread.Sleep(5000);
                     }
                 }
@@ -686,7 +688,8 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.SQL_Server
             {
                 if (version == "00.00.00.00")
                 {
-                    DeployeAUDatabase();
+                    if (!DeployeAUDatabase())
+                        return false;
                     Thread.Sleep(5000);
                 }
             }
