@@ -114,7 +114,6 @@ namespace Brabenia.TimeCard.InstallerLib
                 {
                     dbManagerRWAU.CheckConnection(false);
                 }
-                prop.Add(SecretSettings.SQLDbUserRWPwd, sqlSaPassword);
             }
             catch (Exception ex)
             {
