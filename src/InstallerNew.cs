@@ -959,8 +959,8 @@ namespace Brabenia.TimeCard.InstallerLib
                 Log("Dateien werden entpackt.\n");
                 // Both the install and the working folders are emptied before unpacking, so no
                 // files from a previous installation remain.
-                InstallPaths.DeleteFolderContent(Config.Get(Settings.InstallPath), debug: true, unpackToFolder: false);
-                InstallPaths.DeleteFolderContent(Config.Get(Settings.WorkingPath), debug: true, unpackToFolder: false);
+                InstallPaths.DeleteFolderContent(Config.Get(Settings.InstallPath), subfolders: true, folder: false);
+                InstallPaths.DeleteFolderContent(Config.Get(Settings.WorkingPath), subfolders: true, folder: false);
                 InstallPaths.Install(installPath);
                 Log("Dateien sind entpackt.\n");
 
@@ -1610,10 +1610,10 @@ namespace Brabenia.TimeCard.InstallerLib
             DeleteDesktopShortcut("timeCard 10");
             DeleteDesktopShortcut("timeCard 10 Launcher");
 
-            // Both the install and the working folders are emptied, here with unpackToFolder set
-            // to true.
-            InstallPaths.DeleteFolderContent(Config.Get(Settings.InstallPath), debug: true, unpackToFolder: true);
-            InstallPaths.DeleteFolderContent(Config.Get(Settings.WorkingPath), debug: true, unpackToFolder: true);
+            // Unlike a fresh install, which only empties them, this deletes the install and the
+            // working folders themselves.
+            InstallPaths.DeleteFolderContent(Config.Get(Settings.InstallPath), subfolders: true, folder: true);
+            InstallPaths.DeleteFolderContent(Config.Get(Settings.WorkingPath), subfolders: true, folder: true);
 
             SetProgress(40);
             Log("Agent Dienst wird deinstalliert\n");

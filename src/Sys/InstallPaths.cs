@@ -316,7 +316,7 @@ namespace Brabenia.TimeCard.InstallerLib.Sys
                 }
             });
         }
-        public static void DeleteFolderContent(string path, bool debug, bool unpackToFolder = false)
+        public static void DeleteFolderContent(string path, bool subfolders, bool folder = false)
         {
             try
             {
@@ -327,7 +327,7 @@ namespace Brabenia.TimeCard.InstallerLib.Sys
                     file.Delete();
                 }
 
-                if (debug)
+                if (subfolders)
                 {
                     foreach (DirectoryInfo subDirectory in di.GetDirectories())
                     {
@@ -335,7 +335,7 @@ namespace Brabenia.TimeCard.InstallerLib.Sys
                     }
                 }
 
-                if (unpackToFolder)
+                if (folder)
                     di.Delete();
             }
             catch
