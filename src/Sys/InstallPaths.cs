@@ -146,8 +146,7 @@ namespace Brabenia.TimeCard.InstallerLib.Sys
             // get Backup path
             using (var model = new Brabenia.TimeCard.EntityFramework.TIMECARDEntities(tcentityconnection, true))
             {
-                var factory = model.tblSETTINGS;
-                var backupsetting = factory.Where(x => x.Key == "timecard.database.save").FirstOrDefault();
+                var backupsetting = model.tblSETTINGS.Where(x => x.Key == "timecard.database.save").FirstOrDefault();
                 if (backupsetting == null)
                 {
                     Log.Fatal("Sicherungspfad Einstellungen nicht vorhanden.");
@@ -204,7 +203,7 @@ namespace Brabenia.TimeCard.InstallerLib.Sys
                     zipFilesToUnpack.Add(source.Replace(InstallerPathSource, workingDirectory));
                 }
 
-                string[] currFileNames = Directory.GetFiles(@InstallerPathSource, "*.XML");
+                string[] currFileNames = Directory.GetFiles(InstallerPathSource, "*.XML");
 
                 foreach (string curr in currFileNames)
                 {
@@ -256,12 +255,12 @@ namespace Brabenia.TimeCard.InstallerLib.Sys
                         Log.Debug("local1: " + InstallerPathSource);
 
                         //copy all files 
-                        foreach (string srctp in Directory.GetFiles(InstallerPathSource, "*.*", System.IO.SearchOption.AllDirectories))
+                        foreach (string reportFile in Directory.GetFiles(InstallerPathSource, "*.*", System.IO.SearchOption.AllDirectories))
                         {
-                            Log.Debug("found: " + srctp);
-                            var newntppath = srctp.Replace(InstallerPathSource, workingDirectory + @"\Reporttemplates");
-                            InstallerNew.Instance.NLog.Debug("ntp: " + newntppath);
-                            File.Copy(srctp, newntppath, true);
+                            Log.Debug("found: " + reportFile);
+                            var newReportFile = reportFile.Replace(InstallerPathSource, workingDirectory + @"\Reporttemplates");
+                            InstallerNew.Instance.NLog.Debug("ntp: " + newReportFile);
+                            File.Copy(reportFile, newReportFile, true);
                         }
                     }
                 }
