@@ -281,11 +281,10 @@ namespace Brabenia.TimeCard.InstallerLib
 
                 _logLevel ??= LogLevel.Info;
 
-                // Path.Combine gets a single argument, so the name is unchanged:
-                // "Installer.${shortdate}.txt". The doubled braces escape the interpolation,
+                // "Installer.${shortdate}.txt": the doubled braces escape the interpolation,
                 // leaving the NLog ${shortdate} token that creates one log file per day in the
                 // working directory.
-                var newLogFileName = Path.Combine($"{logFileName}.${{shortdate}}.txt");
+                var newLogFileName = $"{logFileName}.${{shortdate}}.txt";
 
                 var config = new LoggingConfiguration();
                 var fileTarget = new FileTarget()
@@ -294,8 +293,8 @@ namespace Brabenia.TimeCard.InstallerLib
                     Layout = new NLog.Layouts.SimpleLayout(@"${longdate}|${uppercase:${level}}|${logger}|${message} ${exception:format=tostring}")
                 };
                 config.AddTarget("FileTarget", fileTarget);
-                var rule2 = new LoggingRule("*", _logLevel, fileTarget);
-                config.LoggingRules.Add(rule2);
+                var rule = new LoggingRule("*", _logLevel, fileTarget);
+                config.LoggingRules.Add(rule);
 
                 // Apply config           
                 LogManager.ThrowExceptions = true;
@@ -375,8 +374,8 @@ namespace Brabenia.TimeCard.InstallerLib
                 if (string.IsNullOrEmpty(installer_version))
                     return false;
 
-                Version ver2 = Versioning.GetVersion(installer_version);
-                if (ver2 <= new Version(10, 0, 0, 0))
+                Version version = Versioning.GetVersion(installer_version);
+                if (version <= new Version(10, 0, 0, 0))
                     return false;
 
                 return true;
@@ -899,7 +898,7 @@ namespace Brabenia.TimeCard.InstallerLib
             // without a backup, while a fresh install ignores it.
             try
             {
-                String? filename = await Task.Run(() =>
+                string filename = await Task.Run(() =>
                 {
                     try
                     {
@@ -1142,7 +1141,7 @@ namespace Brabenia.TimeCard.InstallerLib
                 catch (Exception exc)
                 {
                     Log("eAU Datenbankupdate ist fehlgeschlagen \n");
-                   throw new Exception("eAU Datenbankupdate ist fehlgeschlagen" + exc?.ToString());
+                   throw new Exception("eAU Datenbankupdate ist fehlgeschlagen" + exc.ToString());
                 }
                 Log("eAU Datenbankupdate erfolgreich \n");
 
@@ -1375,7 +1374,7 @@ namespace Brabenia.TimeCard.InstallerLib
                     // Double quotes are stripped from the user name so that it cannot close the
                     // quoted argument early.
                     string arguments = @"/verysilent /username-timecard """ + username?.Replace("\"", string.Empty) + @""" /password-timecard ""<rmm-agent-password>"" /url-timecard https://localhost";
-                    var result = ProcessAndServices.PerformApplicationFromPath(out processOutput, agentpath, arguments);
+                    ProcessAndServices.PerformApplicationFromPath(out processOutput, agentpath, arguments);
                     status+= processOutput;
                 }
                 catch (Exception e)
@@ -1469,8 +1468,8 @@ namespace Brabenia.TimeCard.InstallerLib
             }
 
 
-            var eAusuccessdummy = await IISUtilities.StarteAUtimeCard();
-            if (!eAusuccessdummy)
+            var eAuSuccess = await IISUtilities.StarteAUtimeCard();
+            if (!eAuSuccess)
             {
                 ErrorCounter++;
                 Log("Beim Prüfen des Webdienstes \"eAUtimeCard\" ist ein Fehler aufgetreten. Möglicherweise ist das Zertifikat in der Bindung nicht hinterlegt.");
@@ -1705,7 +1704,7 @@ namespace Brabenia.TimeCard.InstallerLib
             {
                 using (var ctx = new ContextTIMECARD(Connection, true))
                 {
-                    var partnerToken = ctx.tblPARTNER.OrderBy(regData => regData.Id).Select(p1 => p1.PartnerToken).FirstOrDefault();
+                    var partnerToken = ctx.tblPARTNER.OrderBy(partner => partner.Id).Select(partner => partner.PartnerToken).FirstOrDefault();
                     if (partnerToken != null)
                     {
                         return partnerToken;
