@@ -135,35 +135,35 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.IIS
             {
                 // The management service is enabled on its own first, then a batch of core web
                 // server features in one call, before the long per-feature list runs.
-                string command = "/NoRestart /online /enable-feature /featurename:IIS-ManagementService /all";
+                string managementServiceCommand = "/NoRestart /online /enable-feature /featurename:IIS-ManagementService /all";
 
-                string command2 =
+                string coreFeaturesCommand =
                     "/NoRestart /Online /Enable-Feature /FeatureName:IIS-ApplicationDevelopment /all /FeatureName:IIS-CommonHttpFeatures /FeatureName:IIS-DefaultDocument /FeatureName:IIS-ISAPIExtensions /FeatureName:IIS-ISAPIFilter /FeatureName:IIS-ManagementConsole /FeatureName:IIS-NetFxExtensibility /FeatureName:IIS-RequestFiltering /FeatureName:IIS-Security /all /FeatureName:IIS-StaticContent /FeatureName:IIS-WebServer /FeatureName:IIS-WebServerRole /FeatureName:IIS-Web-Mgmt-Console /FeatureName:IIS-HttpRedirect";
 
                 // Output of these two batch runs is not redirected, so their results are neither
                 // read nor logged; only the process exit is awaited.
-                System.Diagnostics.ProcessStartInfo procStartInfo = new System.Diagnostics.ProcessStartInfo("dism.exe");
-                procStartInfo.Arguments = command;
-                procStartInfo.CreateNoWindow = true;
-                procStartInfo.RedirectStandardOutput = false;
-                procStartInfo.UseShellExecute = false;
-                procStartInfo.Verb = "runas";
+                System.Diagnostics.ProcessStartInfo managementServiceStartInfo = new System.Diagnostics.ProcessStartInfo("dism.exe");
+                managementServiceStartInfo.Arguments = managementServiceCommand;
+                managementServiceStartInfo.CreateNoWindow = true;
+                managementServiceStartInfo.RedirectStandardOutput = false;
+                managementServiceStartInfo.UseShellExecute = false;
+                managementServiceStartInfo.Verb = "runas";
                 using (System.Diagnostics.Process proc = new System.Diagnostics.Process())
                 {
-                    proc.StartInfo = procStartInfo;
+                    proc.StartInfo = managementServiceStartInfo;
                     proc.Start();
                     proc.WaitForExit();
                 }
 
-                System.Diagnostics.ProcessStartInfo procStartInfo2 = new System.Diagnostics.ProcessStartInfo("dism.exe");
-                procStartInfo2.Arguments = command2;
-                procStartInfo2.CreateNoWindow = true;
-                procStartInfo2.RedirectStandardOutput = false;
-                procStartInfo2.UseShellExecute = false;
-                procStartInfo2.Verb = "runas";
+                System.Diagnostics.ProcessStartInfo coreFeaturesStartInfo = new System.Diagnostics.ProcessStartInfo("dism.exe");
+                coreFeaturesStartInfo.Arguments = coreFeaturesCommand;
+                coreFeaturesStartInfo.CreateNoWindow = true;
+                coreFeaturesStartInfo.RedirectStandardOutput = false;
+                coreFeaturesStartInfo.UseShellExecute = false;
+                coreFeaturesStartInfo.Verb = "runas";
                 using (System.Diagnostics.Process proc = new System.Diagnostics.Process())
                 {
-                    proc.StartInfo = procStartInfo2;
+                    proc.StartInfo = coreFeaturesStartInfo;
                     proc.Start();
                     proc.WaitForExit();
                 }
@@ -174,18 +174,18 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.IIS
                 {
                     try
                     {
-                        System.Diagnostics.ProcessStartInfo procStartInfo7 = new System.Diagnostics.ProcessStartInfo("dism.exe");
-                        procStartInfo7.Arguments = cmd + param;
-                        procStartInfo7.CreateNoWindow = true;
+                        System.Diagnostics.ProcessStartInfo featureStartInfo = new System.Diagnostics.ProcessStartInfo("dism.exe");
+                        featureStartInfo.Arguments = cmd + param;
+                        featureStartInfo.CreateNoWindow = true;
                         // Both streams are redirected and read asynchronously, so dism cannot
                         // stall on a full pipe while WaitForExit waits for it.
-                        procStartInfo7.RedirectStandardOutput = true;
-                        procStartInfo7.RedirectStandardError = true;
-                        procStartInfo7.UseShellExecute = false;
-                        procStartInfo7.Verb = "runas";
+                        featureStartInfo.RedirectStandardOutput = true;
+                        featureStartInfo.RedirectStandardError = true;
+                        featureStartInfo.UseShellExecute = false;
+                        featureStartInfo.Verb = "runas";
                         using (System.Diagnostics.Process proc = new System.Diagnostics.Process())
                         {
-                            proc.StartInfo = procStartInfo7;
+                            proc.StartInfo = featureStartInfo;
                             // Every line dism prints, including the null sent when a stream
                             // closes, goes to the installer's debug log.
                             proc.OutputDataReceived += async (sender, ev) => { InstallerNew.Instance.NLog.Debug($"{ev.Data}\n"); };
@@ -220,9 +220,7 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.IIS
             // Builds <install path>\InstallScripts\InstallWindowsWebserver.ps1; the script's text
             // output is discarded and only the success flag is returned.
             string fullPath = Path.Combine($"{InstallerNew.Config.Get(Settings.InstallPath)}\\InstallScripts\\", "InstallWindowsWebserver.ps1");
-            string result = string.Empty;
-
-            return ProcessAndServices.PerformPowerShellFromPath(out result, fullPath, string.Empty);
+            return ProcessAndServices.PerformPowerShellFromPath(out _, fullPath, string.Empty);
         }
         /// <summary>
         /// Same pattern as above for the IISWebAppDev.ps1 script in the same InstallScripts folder.
@@ -230,8 +228,7 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.IIS
         private static bool PerformInstallIISWebAppDev()
         {
             string fullPath = Path.Combine($"{InstallerNew.Config.Get(Settings.InstallPath)}\\InstallScripts\\", "IISWebAppDev.ps1");
-            string result = string.Empty;
-            return ProcessAndServices.PerformPowerShellFromPath(out result, fullPath, string.Empty);
+            return ProcessAndServices.PerformPowerShellFromPath(out _, fullPath, string.Empty);
         }
         /// <summary>
         /// Returns null when everything is present, a user-facing German message naming the first
@@ -419,12 +416,12 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.IIS
             // The keys are stored machine-wide, exportable and persisted, so IIS worker processes
             // can use them; a missing file or wrong password throws to the caller, since there is
             // no catch here.
-            var cert = new X509Certificate2($"{InstallerNew.Config.Get(Settings.InstallPath)}\\timeCard7.pfx", "PFX_PASSWORD_WEBTERMINAL", X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
-            var cert2 = new X509Certificate2($"{InstallerNew.Config.Get(Settings.InstallPath)}\\timeCard6.pfx", "PFX_PASSWORD_TERMINALSERVER", X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+            var webTerminalPfx = new X509Certificate2($"{InstallerNew.Config.Get(Settings.InstallPath)}\\timeCard7.pfx", "PFX_PASSWORD_WEBTERMINAL", X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+            var terminalServerPfx = new X509Certificate2($"{InstallerNew.Config.Get(Settings.InstallPath)}\\timeCard6.pfx", "PFX_PASSWORD_TERMINALSERVER", X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
             // These PFX hashes are kept separately because RepairCertOnIISCerts accepts them as
             // valid binding hashes alongside the store certificates.
-            cerhashTerminalserver = cert2.GetCertHash();
-            cerhashWebTerminal = cert.GetCertHash();
+            cerhashTerminalserver = terminalServerPfx.GetCertHash();
+            cerhashWebTerminal = webTerminalPfx.GetCertHash();
 
             // Reuses a store certificate found under this name so repeated installs do not create
             // duplicates; only a null result leads to MakeCert.
@@ -742,8 +739,8 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.IIS
             {
                 using (var serverman = new ServerManager())
                 {
-                    var siteNew = serverman.Sites["TerminalServer"];
-                    serverman.Sites.Remove(siteNew);
+                    var site = serverman.Sites["TerminalServer"];
+                    serverman.Sites.Remove(site);
                     serverman.CommitChanges();
                 }
             }
@@ -758,8 +755,8 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.IIS
             {
                 using (var serverman = new ServerManager())
                 {
-                    var siteNew = serverman.Sites["WebTerminal"];
-                    serverman.Sites.Remove(siteNew);
+                    var site = serverman.Sites["WebTerminal"];
+                    serverman.Sites.Remove(site);
                     serverman.CommitChanges();
                 }
             }
@@ -772,8 +769,8 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.IIS
             {
                 using (var serverman = new ServerManager())
                 {
-                    var siteNew = serverman.Sites["eAUtimeCard"];
-                    serverman.Sites.Remove(siteNew);
+                    var site = serverman.Sites["eAUtimeCard"];
+                    serverman.Sites.Remove(site);
                     serverman.CommitChanges();
                 }
             }
@@ -786,8 +783,8 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.IIS
             {
                 using (var serverman = new ServerManager())
                 {
-                    var siteNew = serverman.Sites["WebTerminalLoginWinAuth"];
-                    serverman.Sites.Remove(siteNew);
+                    var site = serverman.Sites["WebTerminalLoginWinAuth"];
+                    serverman.Sites.Remove(site);
                     serverman.CommitChanges();
                 }
             }
@@ -800,8 +797,8 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.IIS
             {
                 using (var serverman = new ServerManager())
                 {
-                    var siteNew = serverman.Sites["WebTerminalEntraLogin"];
-                    serverman.Sites.Remove(siteNew);
+                    var site = serverman.Sites["WebTerminalEntraLogin"];
+                    serverman.Sites.Remove(site);
                     serverman.CommitChanges();
                 }
             }
@@ -826,8 +823,7 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.IIS
                 {
                     using (DirectoryEntry newAppPool = new DirectoryEntry(metabasePath))
                     {
-                        DirectoryEntry appPool;
-                        appPool = newAppPool.Children.Add(appPoolName, "IIsApplicationPool");
+                        DirectoryEntry appPool = newAppPool.Children.Add(appPoolName, "IIsApplicationPool");
                         appPool.CommitChanges();
                         Console.WriteLine(" Done.");
                     }
@@ -853,16 +849,16 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.IIS
             {
                 using (DirectoryEntry newVDir = new DirectoryEntry(metabasePath))
                 {
-                    string schemaclassName = newVDir.SchemaClassName.ToString();
+                    string schemaClassName = newVDir.SchemaClassName;
                     // A parent whose schema class ends with neither "Server" nor "VirtualDir" is
                     // rejected without any change.
-                    if (schemaclassName.EndsWith("Server") || schemaclassName.EndsWith("VirtualDir"))
+                    if (schemaClassName.EndsWith("Server") || schemaClassName.EndsWith("VirtualDir"))
                     {
                         DirectoryEntries newVDirs = newVDir.Children;
                         // The child's class comes from the parent's class with "Server" replaced
                         // by "VirtualDir", so IIsWebServer gives IIsWebVirtualDir; for a parent of
                         // class IIsWebVirtualDir the name stays IIsWebVirtualDir.
-                        DirectoryEntry newVDirNode = newVDirs.Add(vDirName, schemaclassName.Replace("Server", "VirtualDir"));
+                        DirectoryEntry newVDirNode = newVDirs.Add(vDirName, schemaClassName.Replace("Server", "VirtualDir"));
 
                         newVDirNode.Properties["Path"][0] = physicalPath;
                         newVDirNode.Properties["AccessScript"][0] = true;
@@ -896,13 +892,13 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.IIS
             {
                 using (DirectoryEntry newVDir = new DirectoryEntry(metabasePath))
                 {
-                    string schemaClassName = newVDir.SchemaClassName.ToString();
+                    string schemaClassName = newVDir.SchemaClassName;
                     if (schemaClassName.EndsWith("VirtualDir"))
                     {
-                        object[] package = new object[3] { 0, appPoolName, true };
+                        object[] arguments = new object[3] { 0, appPoolName, true };
                         // The pool name goes as the second argument of AppCreate3, which creates
                         // the application on this node.
-                        newVDir.Invoke("AppCreate3", package);
+                        newVDir.Invoke("AppCreate3", arguments);
                         newVDir.Properties["AppIsolated"][0] = "2";
                         newVDir.CommitChanges();
                         Console.WriteLine(" Done.");
@@ -966,10 +962,10 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.IIS
                 if (domainName != null)
                 {
                     url = domainName.StringValue;
-                    var indexOfSecondDot = url.LastIndexOf(':');
-                    if (indexOfSecondDot > 7)
+                    var indexOfPortColon = url.LastIndexOf(':');
+                    if (indexOfPortColon > 7)
                     {
-                        url = url.Substring(0, indexOfSecondDot);
+                        url = url.Substring(0, indexOfPortColon);
                         // A configured port also forces the login on, whatever the person count
                         // gave.
                         showLogin = true;
