@@ -129,10 +129,10 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.IIS
                 // Exporting it to PFX and importing it again with MachineKeySet and PersistKeySet
                 // puts the key in the machine key store, where it outlives this method. The same
                 // pwd must be used for both export and import.
-                var cert2 = new X509Certificate2(cert.Export(X509ContentType.Pfx, pwd), pwd, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet); // you have to do this to set the key to be exportable
-                PlaceInStore(cert2,StoreName);
+                var machineCert = new X509Certificate2(cert.Export(X509ContentType.Pfx, pwd), pwd, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet); // you have to do this to set the key to be exportable
+                PlaceInStore(machineCert,StoreName);
 
-                return cert2;
+                return machineCert;
             }
         }
 
