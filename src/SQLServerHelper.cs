@@ -22,15 +22,11 @@ namespace Brabenia.TimeCard.InstallerLib
         {
             try
             {
-                var HostName = serverData.HostName;
-                var InstanceName = serverData.InstanceName;
-                var UserName = serverData.UserName;
-                var Password = serverData.Password;
-                using var tcManager = new TcDbRequestManager(HostName, InstanceName, DefaultValues.SQLDatabase, UserName, Password);
+                using var tcManager = new TcDbRequestManager(serverData.HostName, serverData.InstanceName, DefaultValues.SQLDatabase, serverData.UserName, serverData.Password);
                 try
                 {
                     tcManager.CheckConnection(true);    //das löst bereits exceptions aus
-                    if (!tcManager.CheckServerRoleIsSysAdmin(UserName))
+                    if (!tcManager.CheckServerRoleIsSysAdmin(serverData.UserName))
                     {
                         InstallerNew.Instance.Log("Dem Benutzer ist die Serverrolle \"SysAdmin\" nicht zugewiesen. Weisen Sie dem Benutzer die Serverrolle \"SysAdmin\" zu und testen Sie die Verbindung erneut.", true);
                         return false;
@@ -43,21 +39,19 @@ namespace Brabenia.TimeCard.InstallerLib
                 }
                 catch (Exception ex)
                 {
-                    string logString = JsonConvert.SerializeObject(ex);
-                    InstallerNew.Instance.Log(logString, true);
+                    InstallerNew.Instance.Log(JsonConvert.SerializeObject(ex), true);
                     return false;
                 }
-                InstallerNew.Config.Add(Settings.SQLHost, HostName);
-                InstallerNew.Config.Add(Settings.SQLServer, InstanceName);
-                InstallerNew.Config.Add(Settings.SQLDbUser, UserName);
-                InstallerNew.Config.Add(SecretSettings.AppId, Password);
+                InstallerNew.Config.Add(Settings.SQLHost, serverData.HostName);
+                InstallerNew.Config.Add(Settings.SQLServer, serverData.InstanceName);
+                InstallerNew.Config.Add(Settings.SQLDbUser, serverData.UserName);
+                InstallerNew.Config.Add(SecretSettings.AppId, serverData.Password);
 
                 return true;
             }
             catch (Exception ex)
             {
-                string logString = JsonConvert.SerializeObject(ex);
-                InstallerNew.Instance.Log(logString, true);
+                InstallerNew.Instance.Log(JsonConvert.SerializeObject(ex), true);
                 return false;
             }
         }
@@ -66,10 +60,10 @@ namespace Brabenia.TimeCard.InstallerLib
             try
             {
                 var prop = new ApplicationProperties();
-                String sqlSaPassword = prop.Get(SecretSettings.SQLDbUserRWPwd, null);
-                if (sqlSaPassword == null || ChangePW.GetValueOrDefault())
+                String rwUserPassword = prop.Get(SecretSettings.SQLDbUserRWPwd, null);
+                if (rwUserPassword == null || ChangePW.GetValueOrDefault())
                 {
-                    sqlSaPassword = RandomDomainsavePasswordGenerator.GetSavePassword(32);
+                    rwUserPassword = RandomDomainsavePasswordGenerator.GetSavePassword(32);
                 }
                 var sqlHost = prop.Get(Settings.SQLHost);
                 var sqlInstance = prop.Get(Settings.SQLServer);
@@ -81,14 +75,13 @@ namespace Brabenia.TimeCard.InstallerLib
                     try
                     {
                         dbManager.CheckConnection(false);
-                        dbManager.CreateUserRW(prop.Get(Settings.SQLDbUserRW), sqlSaPassword);
+                        dbManager.CreateUserRW(prop.Get(Settings.SQLDbUserRW), rwUserPassword);
                         // The login's password is changed now, so it is kept even if a later step fails.
-                        prop.Add(SecretSettings.SQLDbUserRWPwd, sqlSaPassword);
+                        prop.Add(SecretSettings.SQLDbUserRWPwd, rwUserPassword);
                     }
                     catch (Exception ex)
                     {
-                        string logString = JsonConvert.SerializeObject(ex);
-                        InstallerNew.Instance.Log(logString, true);
+                        InstallerNew.Instance.Log(JsonConvert.SerializeObject(ex), true);
                         return;
                     }
                 }
@@ -97,28 +90,26 @@ namespace Brabenia.TimeCard.InstallerLib
                     try
                     {
                         dbManager.CheckConnection(false);
-                        dbManager.CreateUserRW(prop.Get(Settings.SQLDbUserRW), sqlSaPassword);
+                        dbManager.CreateUserRW(prop.Get(Settings.SQLDbUserRW), rwUserPassword);
                     }
                     catch (Exception ex)
                     {
-                        string logString = JsonConvert.SerializeObject(ex);
-                        InstallerNew.Instance.Log(logString, true);
+                        InstallerNew.Instance.Log(JsonConvert.SerializeObject(ex), true);
                         return;
                     }
                 }
-                using (var dbManagerRWTime = new TcDbRequestManager(sqlHost, sqlInstance, DefaultValues.SQLDatabase, prop.Get(Settings.SQLDbUserRW), sqlSaPassword))
+                using (var dbManagerRWTime = new TcDbRequestManager(sqlHost, sqlInstance, DefaultValues.SQLDatabase, prop.Get(Settings.SQLDbUserRW), rwUserPassword))
                 {
                     dbManagerRWTime.CheckConnection(false);
                 }
-                using (var dbManagerRWAU = new eAU_DbMgr.Direct.EAUDbRequestManager(sqlHost, sqlInstance, DefaultValues.EAUDatabase, prop.Get(Settings.SQLDbUserRW), sqlSaPassword))
+                using (var dbManagerRWAU = new eAU_DbMgr.Direct.EAUDbRequestManager(sqlHost, sqlInstance, DefaultValues.EAUDatabase, prop.Get(Settings.SQLDbUserRW), rwUserPassword))
                 {
                     dbManagerRWAU.CheckConnection(false);
                 }
             }
             catch (Exception ex)
             {
-                string logString = JsonConvert.SerializeObject(ex);
-                InstallerNew.Instance.Log(logString, true);
+                InstallerNew.Instance.Log(JsonConvert.SerializeObject(ex), true);
             }
         }
 
