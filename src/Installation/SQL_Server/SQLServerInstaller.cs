@@ -223,7 +223,6 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.SQL_Server
                 using (SqlConnection con = new SqlConnection(InstallerNew.PlainConnection))
                 {
                     con.Open();
-                    int query = -1;
                     using (SqlCommand cmd = new SqlCommand(@"IF EXISTS 
                         (
                         SELECT name FROM master.dbo.sysdatabases
@@ -240,10 +239,9 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.SQL_Server
                         // A null name is sent as DBNull. In SQL, name = NULL is never true, so the
                         // query then yields 0 and the method returns false.
                         cmd.Parameters.AddWithValue("@name", (object)databasename ?? DBNull.Value);
-                        var res = cmd.ExecuteScalar();
-                         // The direct cast works because the literals 1 and 0 come back as SQL
-                         // int, which ExecuteScalar boxes as Int32.
-                         query = (int)res ;
+                        // The direct cast works because the literals 1 and 0 come back as SQL
+                        // int, which ExecuteScalar boxes as Int32.
+                        int query = (int)cmd.ExecuteScalar();
                         if (query > 0)
                         {
                             return true;
@@ -616,52 +614,50 @@ namespace Brabenia.TimeCard.InstallerLib.Installation.SQL_Server
         /// </summary>
         public static bool CreateAndUpdateTcDatabase(string connection,Version from = null,Version to = null) //Creates or updates a Database
         {
-          {
-                string version = GetDatabaseVersion();
+            string version = GetDatabaseVersion();
 
-                if (from != null)
-                {
-                    version = Versioning.GetVersionAsString(from);
-                }
+            if (from != null)
+            {
+                version = Versioning.GetVersionAsString(from);
+            }
 
-                string updateToVersion = Versioning.Version;
+            string updateToVersion = Versioning.Version;
 
-                if (to != null)
-                {
-                    updateToVersion = Versioning.GetVersionAsString(to);
-                }
+            if (to != null)
+            {
+                updateToVersion = Versioning.GetVersionAsString(to);
+            }
 
-                try
+            try
+            {
+                if (version == "00.00.00.00")
                 {
-                    if (version == "00.00.00.00")
-                    {
-                        if (!DeployTcDatabase())
-                            return false;
-                        Thread.Sleep(5000);
-                    }
+                    if (!DeployTcDatabase())
+                        return false;
+                    Thread.Sleep(5000);
                 }
-                catch (Exception ex)
-                {
-                    Log.Fatal(ex, "Error deploying tc database: " + JsonConvert.SerializeObject(ex));
-                    return false;
-                }
+            }
+            catch (Exception ex)
+            {
+                Log.Fatal(ex, "Error deploying tc database: " + JsonConvert.SerializeObject(ex));
+                return false;
+            }
 
-                //Update Database if deployed
-                try
-                {
+            //Update Database if deployed
+            try
+            {
 
-                    // The scripts run from version to updateToVersion, and the version row is then
-                    // set to updateToVersion. The configuration records Versioning.Version
-                    // regardless, so when to is given, the two values can differ.
-                    DatabaseUpdate.TCGenerateUpdateSkripts.Instance().StartUpdate(version, updateToVersion);
-                    DbMgr.utils.DatabaseUtils.UpdateDatabaseVersion(updateToVersion, connection);
-                    InstallerNew.Config.Add(Settings.Version, Versioning.Version);
-                }
-                catch (Exception ex)
-                {
-                    Log.Fatal(ex, "Error updating tc database: " + JsonConvert.SerializeObject(ex));
-                    return false;
-                }
+                // The scripts run from version to updateToVersion, and the version row is then
+                // set to updateToVersion. The configuration records Versioning.Version
+                // regardless, so when to is given, the two values can differ.
+                DatabaseUpdate.TCGenerateUpdateSkripts.Instance().StartUpdate(version, updateToVersion);
+                DbMgr.utils.DatabaseUtils.UpdateDatabaseVersion(updateToVersion, connection);
+                InstallerNew.Config.Add(Settings.Version, Versioning.Version);
+            }
+            catch (Exception ex)
+            {
+                Log.Fatal(ex, "Error updating tc database: " + JsonConvert.SerializeObject(ex));
+                return false;
             }
             return true;
         }
